@@ -4,7 +4,6 @@ namespace PelriRia.LogParser
     using PelriRia.SharePoint.Statistics.Info;
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Administration;
-    using Microsoft.SharePoint.Utilities;
 
     /// <summary>
     /// Turns one request into at most one item event. Collect stops at the first detector that
