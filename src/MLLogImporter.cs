@@ -190,7 +190,7 @@ namespace PelriRia.LogParser
                     throw new MLLogImportException("Could not obtain url");
                 }
 
-                if(ExcludeFromLog(mlUrl, rec.UserAgent))
+                if(ExcludeFromLog(mlUrl, rec.UserAgent.Replace('+', ' ')))
                 {
                     throw new MLLogImportException("Record is excluded from log by url filter");
                 }
