@@ -54,6 +54,7 @@ namespace PelriRia.LogParser
             if (logWriter != null)
             {
                 logWriter.Close();
+                logWriter = null;
             }
         }
 

@@ -87,11 +87,17 @@ namespace PelriRia.LogParser
                 using (SqlCommand cmd = sqlConn.CreateCommand())
                 {
                     cmd.CommandText = query;
-                    cmd.Parameters.AddWithValue("@dt", date.Date.ToString("yyyy-MM-dd"));
+                    cmd.Parameters.AddWithValue("@dt", date.Date);
                     using (SqlDataReader reader = cmd.ExecuteReader())
                     { 
                         while (reader.Read())
                         {
+                            // A hit of an unknown web or an audit row without an item groups under
+                            // a null WebId, which matches no web.
+                            if (reader.IsDBNull(0))
+                            {
+                                continue;
+                            }
                             Guid guid_col_s = reader.GetGuid(0);
                             DateTime crDate = reader.GetDateTime(1);
                             Loger.Instance.WriteLine(string.Format("WebGuid = '{0}', date = '{1}'", guid_col_s, crDate.ToString()));

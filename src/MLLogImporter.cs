@@ -158,8 +158,8 @@ namespace PelriRia.LogParser
         }
 
         /// <summary>
-        /// portAssociation is null when called from W3cImportLog. Every failure, including the
-        /// rejections thrown here, is caught and logged at the end, so nothing reaches the caller.
+        /// portAssociation is null when called from W3cImportLog. The rejections thrown here reach
+        /// the caller, which groups them; every other failure is caught and logged here.
         /// </summary>
         public static void W3cGenAndSendPacket(W3cLogRecord rec, Dictionary<int, string> portAssociation)
         {
@@ -248,6 +248,10 @@ namespace PelriRia.LogParser
 
                 MLThreadContext.Current.QueueSendInformation();
                 Loger.Instance.WriteLine("package sent", true);
+            }
+            catch (MLLogImportException)
+            {
+                throw;
             }
             catch (Exception ex)
             {
@@ -534,7 +538,7 @@ namespace PelriRia.LogParser
         private static MLHttpContextInfo GenerateHttpContext(MLUrl url, MLUser mlUser, string refererUrl, int statusCode)
         {
             MLHttpContextInfo retInf = new MLHttpContextInfo();
-            retInf.isPage = url.Path.EndsWith(".aspx");
+            retInf.isPage = url.Path.EndsWith(".aspx", StringComparison.InvariantCultureIgnoreCase);
             retInf.isAccessDenied = url.Path.IndexOf("/_layouts/AccessDenied.aspx", StringComparison.InvariantCultureIgnoreCase) >= 0;
             retInf.url = url.Url;
             if (!retInf.isAccessDenied)

@@ -15,7 +15,7 @@ import struct
 import threading
 import uuid
 import xml.etree.ElementTree as ET
-from datetime import datetime
+from datetime import datetime, timedelta
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from pathlib import Path
 
@@ -118,6 +118,10 @@ def read_rpc(data):
         elif kind == 0x63:
             length = struct.unpack_from("<I", data, pos + 10)[0]
             value, pos = data[pos + 14:pos + 14 + length], pos + 14 + length
+        elif kind == 0x6F:
+            days, ticks = struct.unpack_from("<iI", data, pos + 3)
+            moment = datetime(1900, 1, 1) + timedelta(days=days, seconds=ticks // 300)
+            value, pos = str(moment).encode("utf-16-le"), pos + 11
         else:
             raise ValueError("parameter type 0x%02x is not supported" % kind)
         params.append((name, value.decode("utf-16-le")))
@@ -126,7 +130,7 @@ def read_rpc(data):
 
 def run_query(statement, values):
     with sqlite3.connect(args.db) as conn:
-        cursor = conn.execute(DATE_OF.sub(r"date(\1)", statement), values)
+        cursor = conn.execute(DATE_OF.sub(r"datetime(date(\1))", statement), values)
         return [column[0] for column in cursor.description], cursor.fetchall()
 
 

@@ -59,6 +59,7 @@ namespace PelriRia.LogParser.Tests
         [Fact]
         public void RejectedRecordsDeliverNothingAndAMalformedLineIsLoggedWithItsDate()
         {
+            DateTime started = DateTime.Now.AddSeconds(-2);
             Loger.IsActive = true;
             try
             {
@@ -73,12 +74,17 @@ namespace PelriRia.LogParser.Tests
                     "2026-04-02 09:00:07 192.0.2.1 GET /SitePages/Home.aspx 80 PELRI\\bob");
 
                 Assert.Empty(packages);
-                string log = new DirectoryInfo(Application.StartupPath).GetFiles("*_import_log.log").OrderBy(f => f.LastWriteTime).Last().FullName;
-                using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Loger.Instance.CloseLog();
+                Loger.Instance.WriteLine("Log reopened");
+                Loger.Instance.CloseLog();
+                string text = string.Empty;
+                foreach (FileInfo log in new DirectoryInfo(Application.StartupPath).GetFiles("*_import_log.log").Where(f => f.LastWriteTime > started))
                 {
-                    Assert.Contains("Log line does not match the #Fields directive. at dates : 2026-04-02 09:00:06", reader.ReadToEnd());
+                    text += File.ReadAllText(log.FullName);
+                    log.Delete();
                 }
-                File.Delete(log);
+                Assert.Contains("Log line does not match the #Fields directive. at dates : 2026-04-02 09:00:06", text);
+                Assert.Contains("Log reopened", text);
             }
             finally
             {

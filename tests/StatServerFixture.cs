@@ -12,7 +12,8 @@ namespace PelriRia.LogParser.Tests
 
     /// <summary>
     /// Runs the statistics stand-in on a fresh database, with one hit of the root web stored on
-    /// 2026-04-06 at 10:15:00, and the SharePoint stand-in on the example farm.
+    /// 2026-04-06 at 10:15:00 and a later audit row of no item that day, and the SharePoint
+    /// stand-in on the example farm.
     /// </summary>
     public class StatServerFixture : IDisposable
     {
@@ -28,7 +29,8 @@ namespace PelriRia.LogParser.Tests
             Directory.CreateDirectory(run);
             File.WriteAllText(Path.Combine(run, "seed.sql"),
                 "insert into Webs (WebId) values ('0b8e2d14-5a6c-4f3e-8b7d-2c4e6a8b0d1f');" +
-                "insert into Hits (Web, Created) values (1, '2026-04-06 10:15:00');");
+                "insert into Hits (Web, Created) values (1, '2026-04-06 10:15:00');" +
+                "insert into Audit (ListItemVersionId, Created) values (null, '2026-04-06 11:00:00');");
             // Under the test host System.Web takes the configuration over once it is loaded, so the
             // settings are read before.
             Assert.NotNull(MLConfig.Local.StatServiceUrl);
