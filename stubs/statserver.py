@@ -103,21 +103,8 @@ def read_rpc(data):
         pos += 1 + length * 2 + 1
         kind = data[pos]
         if kind == 0xE7:
-            max_length = struct.unpack_from("<H", data, pos + 1)[0]
-            pos += 8
-            if max_length == 0xFFFF:
-                value, pos = b"", pos + 8
-                while True:
-                    chunk = struct.unpack_from("<I", data, pos)[0]
-                    value, pos = value + data[pos + 4:pos + 4 + chunk], pos + 4 + chunk
-                    if chunk == 0:
-                        break
-            else:
-                length = struct.unpack_from("<H", data, pos)[0]
-                value, pos = data[pos + 2:pos + 2 + length], pos + 2 + length
-        elif kind == 0x63:
-            length = struct.unpack_from("<I", data, pos + 10)[0]
-            value, pos = data[pos + 14:pos + 14 + length], pos + 14 + length
+            length = struct.unpack_from("<H", data, pos + 8)[0]
+            value, pos = data[pos + 10:pos + 10 + length], pos + 10 + length
         elif kind == 0x6F:
             days, ticks = struct.unpack_from("<iI", data, pos + 3)
             moment = datetime(1900, 1, 1) + timedelta(days=days, seconds=ticks // 300)
