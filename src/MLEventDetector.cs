@@ -57,7 +57,6 @@ namespace PelriRia.LogParser
         /// </summary>
         bool GetEdGetEvents(MLUrl url, string method, MLSPWeb spWeb)
         {
-            MLItemEventCollection retVal = new MLItemEventCollection();
             if (!method.ToUpper().Equals("GET"))
             { 
                 return false;
@@ -124,7 +123,6 @@ namespace PelriRia.LogParser
         {
             bool retVal = false;
 
-            SPContext context = SPContext.Current;
             string path = url.Path;
             // The item reference is the "id" query value, or "PresentationId" for PowerPoint. It
             // is stored as given, not resolved to an item.

@@ -47,7 +47,6 @@ namespace PelriRia.LogParser
                     return null;
                 }
 
-                string viewUrl = string.Empty;
                 try
                 {
                     SPSecurity.RunWithElevatedPrivileges(delegate()

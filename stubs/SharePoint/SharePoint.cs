@@ -364,15 +364,4 @@ namespace Microsoft.SharePoint
             secureCode();
         }
     }
-
-    public class SPContext
-    {
-        /// <summary>
-        /// The context of the request being served; the importer serves none.
-        /// </summary>
-        public static SPContext Current
-        {
-            get { return null; }
-        }
-    }
 }
