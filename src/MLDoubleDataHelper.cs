@@ -98,12 +98,12 @@ namespace PelriRia.LogParser
                             {
                                 continue;
                             }
-                            Guid guid_col_s = reader.GetGuid(0);
+                            Guid webId = reader.GetGuid(0);
                             DateTime crDate = reader.GetDateTime(1);
-                            Loger.Instance.WriteLine(string.Format("WebGuid = '{0}', date = '{1}'", guid_col_s, crDate.ToString()));
+                            Loger.Instance.WriteLine(string.Format("WebGuid = '{0}', date = '{1}'", webId, crDate.ToString()));
                             // Add throws on a repeated key. The GROUP BY returns one row per
                             // WebId.
-                            dic.Add(guid_col_s, crDate);
+                            dic.Add(webId, crDate);
                         }
                     }
                 }
